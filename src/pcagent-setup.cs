@@ -37,7 +37,7 @@ try
     Log("Scarico l'agente…");
     var tmp = Path.Combine(Path.GetTempPath(), "PCAgent.zip");
     using (var http = new HttpClient())
-        File.WriteAllBytes(tmp, http.GetByteArrayAsync("https://downloads.example/download/PCAgent.zip").GetAwaiter().GetResult());
+        File.WriteAllBytes(tmp, http.GetByteArrayAsync(Environment.GetEnvironmentVariable("PCAGENT_URL") ?? "https://downloads.example/download/PCAgent.zip").GetAwaiter().GetResult());
 
     // 3) Ferma il servizio (se c'è) e scompatta
     Log("Installo i file…");
