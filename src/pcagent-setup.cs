@@ -42,6 +42,7 @@ try
     // 3) Ferma il servizio (se c'è) e scompatta
     Log("Installo i file…");
     Run("sc", "stop PCAgent");
+    foreach (var a in Process.GetProcessesByName("PCAgent")) a.WaitForExit(30000);
     Thread.Sleep(1500);
     ZipFile.ExtractToDirectory(tmp, installDir, overwriteFiles: true);
     // utenti standard possono scrivere nella cartella, tranne in bin (solo lettura ed esecuzione)
@@ -61,7 +62,8 @@ try
     var exe = Path.Combine(installDir, "PCAgent.exe");
     Run("sc", "delete PCAgent");
     Thread.Sleep(1000);
-    Run("sc", $"create PCAgent binPath= \"{exe}\" start= auto obj= LocalSystem DisplayName= \"PC Manager Agent\"");
+    if (Run("sc", $"create PCAgent binPath= \"{exe}\" start= auto obj= LocalSystem DisplayName= \"PC Manager Agent\"") != 0)
+        throw new Exception("servizio PCAgent non creato");
     Run("sc", "failure PCAgent reset= 86400 actions= restart/5000/restart/5000/restart/5000");
     Run("sc", "start PCAgent");
 
@@ -80,5 +82,6 @@ try
 catch (Exception ex)
 {
     Console.WriteLine("\n❌ Errore: " + ex.Message);
+    Environment.ExitCode = 1;
 }
 if (!silent) { Console.WriteLine("Premi un tasto per chiudere…"); Console.ReadKey(); }

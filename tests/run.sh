@@ -15,15 +15,16 @@ key() { # the key, a second after the prompt
   for i in {1..300}; do grep -q Premi "$t/out4" && break; sleep 0.2; done; sleep 1; touch "$t/key"; printf '\n'; }
 url 1; key | timeout 60 script -qec "$app; touch $t/ended" /dev/null >"$t/out4"
 sed -i 's/\r$//; s/\x1b\[?1h\x1b=//g' "$t/out4"; first=$(cat "$bin"/PCAgent*.exe)
-url 2; $app /SILENT >"$t/out2"; second=$(cat "$bin"/PCAgent*.exe)
+install /bin/sleep "$bin/PCAgent.exe" && ln -s "$PWD/$bin/PCAgent.exe" "$t/PCAgent" # the agent, 3 s to stop
+"$t/PCAgent" 3 & url 2; $app /SILENT >"$t/out2"; second=$(cat "$bin"/PCAgent*.exe)
 url 1 none.zip; mkdir "$t/fake" && printf '#!/bin/sh\necho "Microsoft.WindowsDesktop.App 10.0.1 [x]"\n' >"$t/fake/dotnet"
-chmod +x "$t/fake/dotnet"; PATH="$t/fake:$PATH" $app /silent >"$t/out3"
+chmod +x "$t/fake/dotnet"; PATH="$t/fake:$PATH" $app /silent >"$t/out3"; rc3=$?
 passed=0 failed=0
 check() { if eval "$2"; then ((passed++)); else ((failed++)); echo "FAIL: $1"; fi; }
 has() { local f=$1 l; shift; for l; do grep -qxF -- "$l" "$t/$f" || return 1; done; }
 check "1 runtime missing: winget" 'has out2 "winget install --id Microsoft.DotNet.DesktopRuntime.10 -e --silent --accept-source-agreements --accept-package-agreements"'
 check "1 runtime listed: no winget" 'has out3 "→ Scarico l'"'"'agente…" && ! grep -q ^winget "$t/out3"'
-check "2 unpack after sc stop, then overwrite" '[ "$first" = "v1
+check "2 unpack after sc stop and the agent's exit, then overwrite" '[ "$first" = "v1
 v1" ] && [ "$second" = "v2
 v2" ] && has out2 "sc stop PCAgent"'
 check "3 icacls" 'has out2 "icacls C:\ProgramData\PCManager /grant *S-1-5-32-545:(OI)(CI)M /T /C /Q" \
@@ -40,6 +41,6 @@ check "6 shortcut" 'has out2 "$ps"'
 check "7 /silent ends on the success line" '[ "$(tail -n1 "$t/out2")" = "✅ Installazione completata!" ]'
 check "7 interactive: opens the app, ends on a key" '[ "$t/ended" -nt "$t/key" ] && has out4 "✅ Installazione completata!" \
   "xdg-open $bin/PCAgentConnect.exe" "Premi un tasto per chiudere…"'
-check "8 failed download stops the install" 'grep -q "^❌ Errore: .*404" "$t/out3" && ! grep -q ^sc "$t/out3"'
+check "8 failed download stops the install, exits non-zero" 'grep -q "^❌ Errore: .*404" "$t/out3" && ! grep -q ^sc "$t/out3" && ((rc3))'
 echo "$passed passed, $failed failed"
 ((failed == 0))
