@@ -42,7 +42,7 @@ try
     // 3) Ferma il servizio (se c'è) e scompatta
     Log("Installo i file…");
     Run("sc", "stop PCAgent");
-    foreach (var a in Process.GetProcessesByName("PCAgent")) a.WaitForExit(30000);
+    foreach (var agent in Process.GetProcessesByName("PCAgent")) agent.WaitForExit(30000);
     Thread.Sleep(1500);
     ZipFile.ExtractToDirectory(tmp, installDir, overwriteFiles: true);
     // utenti standard possono scrivere nella cartella, tranne in bin (solo lettura ed esecuzione)
